@@ -307,7 +307,11 @@ namespace CloudStation
             NativeMethods.SetWindowsTaskbarVisibility(true);
             Log("Closing application...");
             base.OnFormClosing(e);
-            Application.Exit();
+            // Application.Exit raises FormClosing again on every open form: once is enough
+            if (e.CloseReason != CloseReason.ApplicationExitCall)
+            {
+                Application.Exit();
+            }
         }
 
         protected override void OnShown(EventArgs e)
