@@ -1,8 +1,10 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using CefSharp.WinForms;
 using System.Net.Http.Json;
 using Microsoft.AspNet.SignalR.Client;
@@ -60,6 +62,9 @@ namespace CloudStation
         private int sessionUsedBefore;
         private int? sessionLimit;
         private bool extensionOffered;
+        private string sessionId = "";
+
+        private CloudStationSignalRManager? signalR;
 
         public Form1(AppConfig config)
         {
@@ -77,6 +82,79 @@ namespace CloudStation
             ShowInTaskbar = false;
             KeyPreview = true;
             sessionTimer.Tick += (s, e) => UpdateSessionTime();
+            Application.ApplicationExit += (s, e) => signalR?.Disconnect();
+        }
+
+        // The kiosk first shows after Protect: join the portal
+        protected override async void OnShown(EventArgs e)
+        {
+            base.OnShown(e);
+            await ConnectToPortalAsync();
+        }
+
+        private async Task ConnectToPortalAsync()
+        {
+            bool loaded = await Config.LoadRemoteConfigAsync($"{PortalUrl}/cloudstationconfig?stationId={Config.StationId}");
+            Log(loaded ? "Remote config loaded" : "Remote config could not be loaded");
+
+            signalR = new CloudStationSignalRManager(PortalUrl, Config.StationId, Config.StationMAC);
+            signalR.RemoteSessionStartRequested += (s, e) => OnUiThread(() =>
+            {
+                sessionId = e.SessionId;
+                StartSession(e.Username, e.UserId, e.AccountId, DateTime.Now, 0,
+                    e.UnlimitedTime ? (int?)null : e.EnableDailyTime ? Math.Min(e.TimeLeft, e.DailyTimeLeft) : e.TimeLeft);
+                _ = signalR.NotifySessionStartedAsync(sessionId, SessionUsername);
+            });
+            signalR.RemotePostpaidSessionStartRequested += (s, e) => OnUiThread(() =>
+            {
+                sessionId = "";
+                StartSession("", "", "", DateTime.Now, e.Minutes * 60, e.TimeLimitSeconds > 0 ? e.TimeLimitSeconds : (int?)null);
+                _ = signalR.NotifySessionStartedAsync(sessionId, SessionUsername);
+            });
+            signalR.RemoteSessionStopRequested += (s, e) => OnUiThread(LockStation);
+            signalR.RemoteLockPCRequested += (s, e) => OnUiThread(LockStation);
+            signalR.RemotePauseSessionRequested += (s, e) => OnUiThread(() =>
+            {
+                Log($"Session paused at {e.TimeUsedSeconds}s used");
+                sessionUsedBefore = e.TimeUsedSeconds;
+                sessionPaused = true;
+                sessionTimer.Stop();
+                _infoForm?.Hide();
+                Show();
+                BringToFront();
+            });
+            signalR.RemoteUnpauseSessionRequested += (s, e) => OnUiThread(() =>
+            {
+                if (!sessionActive) return;
+                Log($"Session goes on from {e.NewStartTime:HH:mm:ss} with {e.TimeUsedSeconds}s used");
+                sessionStart = e.NewStartTime;
+                sessionUsedBefore = e.TimeUsedSeconds;
+                sessionPaused = false;
+                Hide();
+                _infoForm?.Show();
+                UpdateSessionTime();
+                sessionTimer.Start();
+            });
+            signalR.RemoteRebootPCRequested += (s, e) => RunShutdown("/r /t 0");
+            signalR.RemoteShutdownPCRequested += (s, e) => RunShutdown("/s /t 0");
+            signalR.RemoteIoTPowerRequested += async (s, e) =>
+            {
+                using var client = new RestClient($"http://{e.Host}");
+                var request = new RestRequest("power", Method.Post).AddJsonBody(new { deviceId = e.DeviceId, deviceKey = e.DeviceKey, on = e.On });
+                var response = await client.ExecuteAsync(request);
+                Log($"IoT power {(e.On ? "on" : "off")} for {e.DeviceId}: {(int)response.StatusCode} {response.Content}");
+            };
+
+            Log(await signalR.ConnectAsync() ? "Connected to the portal" : "Could not connect to the portal");
+        }
+
+        // The portal's events arrive on background threads
+        private void OnUiThread(Action action) => BeginInvoke(action);
+
+        private void RunShutdown(string arguments)
+        {
+            Log($"shutdown.exe {arguments}");
+            Process.Start("shutdown.exe", arguments);
         }
 
         internal int SecondsUsed => sessionUsedBefore + (sessionActive && !sessionPaused ? (int)(DateTime.Now - sessionStart).TotalSeconds : 0);
@@ -146,8 +224,10 @@ namespace CloudStation
         {
             if (sessionActive)
             {
-                Log($"Session of '{SessionUsername}' ended after {SecondsUsed}s");
+                int used = SecondsUsed;
+                Log($"Session of '{SessionUsername}' ended after {used}s");
                 sessionActive = false;
+                _ = signalR?.NotifySessionStoppedAsync(sessionId, SessionUsername, used);
             }
             sessionTimer.Stop();
             _infoForm?.Hide();

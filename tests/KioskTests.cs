@@ -13,7 +13,7 @@ namespace CloudStation.Tests
         private static readonly string BaseDir = AppDomain.CurrentDomain.BaseDirectory;
 
         // The program's start: the config, the kiosk window and the setup form on the same config
-        private static (AppConfig config, Form1 kiosk, SetupForm setup) Start()
+        internal static (AppConfig config, Form1 kiosk, SetupForm setup) Start()
         {
             foreach (var form in Application.OpenForms.Cast<Form>().Where(f => !(f is FormInfo)).ToList())
             {
@@ -26,9 +26,9 @@ namespace CloudStation.Tests
             return (config, kiosk, setup);
         }
 
-        private static FormInfo Overlay => Ui.Field<FormInfo>(Form1.Instance!, "_infoForm");
+        internal static FormInfo Overlay => Ui.Field<FormInfo>(Form1.Instance!, "_infoForm");
 
-        private static string TimerText => Overlay.Controls["lblTimer"].Text;
+        internal static string TimerText => Overlay.Controls["lblTimer"].Text;
 
         [Fact]
         public void Start_creates_the_default_config_and_opens_the_setup_form() => Ui.Run(() =>
@@ -51,13 +51,13 @@ namespace CloudStation.Tests
             Assert.Equal(setup.ConvertMacToInteger(config.StationMAC), config.StationId);
             Assert.Contains($"Converted to integer: {config.StationId}", File.ReadAllText(Path.Combine(BaseDir, "Log.txt")));
 
-            Ui.Field<TextBox>(setup, "txtPortalUrl").Text = "http://portal.test/";
+            Ui.Field<TextBox>(setup, "txtPortalUrl").Text = "http://127.0.0.1:9/";
             Ui.Field<TextBox>(setup, "txtAdminUsername").Text = "admin";
             Ui.Field<TextBox>(setup, "txtAdminPassword").Text = "pw";
             Ui.Click(setup, "btnSave");
 
             var saved = AppConfig.LoadLocalConfig();
-            Assert.Equal("http://portal.test", saved.PortalUrl);
+            Assert.Equal("http://127.0.0.1:9", saved.PortalUrl);
             Assert.Equal(config.StationId, saved.StationId);
             Assert.Equal(config.StationMAC, saved.StationMAC);
             Assert.Equal(("admin", "pw"), CredentialManager.GetCredentials());
@@ -67,13 +67,13 @@ namespace CloudStation.Tests
         public void Protect_hides_setup_and_shows_the_kiosk_on_the_station_page() => Ui.Run(() =>
         {
             var (config, kiosk, setup) = Start();
-            config.PortalUrl = "http://portal.test/";
+            config.PortalUrl = "http://127.0.0.1:9/";
             Ui.Click(setup, "btnProtect");
 
             Assert.False(setup.Visible);
             Assert.True(kiosk.Visible && kiosk.TopMost);
             Assert.Equal(FormBorderStyle.None, kiosk.FormBorderStyle);
-            Assert.Equal($"http://portal.test/cloudstation/{config.StationId}", Form1.HomeUrl);
+            Assert.Equal($"http://127.0.0.1:9/cloudstation/{config.StationId}", Form1.HomeUrl);
             Assert.Equal(Form1.HomeUrl, kiosk.Controls.OfType<ChromiumWebBrowser>().Single().Address);
         });
 
@@ -199,6 +199,7 @@ namespace CloudStation.Tests
         public void The_refill_button_shows_with_a_plan_and_gives_the_offer_until_NO() => Ui.Run(() =>
         {
             var (config, kiosk, _) = Start();
+            config.RefillPlanId = null;
             kiosk.StartSession("erin", "", "", DateTime.Now, 0, null);
             Assert.False(Overlay.RefillOfferButtonVisible);
 
