@@ -22,7 +22,8 @@ namespace CloudStation.Portal
     internal static class Program
     {
         private const string Hub = "CloudStationHub";
-        private static readonly List<Stream> stations = new List<Stream>();
+        // The open serverSentEvents streams, by connection token
+        private static readonly Dictionary<string, HttpListenerResponse> stations = new Dictionary<string, HttpListenerResponse>();
         private static readonly HashSet<string> registered = new HashSet<string>();
         private static string? configJson;
         private static int messageId;
@@ -84,6 +85,7 @@ namespace CloudStation.Portal
                             Answer(context, 200, HubCall(body));
                             return;
                         case "abort":
+                            Close(request.QueryString["connectionToken"] ?? "");
                             Answer(context, 200, "");
                             return;
                     }
@@ -147,19 +149,19 @@ namespace CloudStation.Portal
             var response = context.Response;
             response.ContentType = "text/event-stream";
             response.SendChunked = true;
-            var stream = response.OutputStream;
-            Send(stream, "initialized");
-            Send(stream, $"{{\"C\":\"d-{Interlocked.Increment(ref messageId)}\",\"S\":1,\"M\":[]}}");
-            lock (stations) stations.Add(stream);
+            string token = context.Request.QueryString["connectionToken"] ?? "";
+            lock (stations) stations[token] = response;
+            Send(token, "initialized");
+            Send(token, $"{{\"C\":\"d-{Interlocked.Increment(ref messageId)}\",\"S\":1,\"M\":[]}}");
         }
 
         private static int Push(string method, string argument)
         {
             string message = $"{{\"C\":\"d-{Interlocked.Increment(ref messageId)}\",\"M\":[{{\"H\":\"{Hub}\",\"M\":{JsonSerializer.Serialize(method)},\"A\":[{argument.Trim()}]}}]}}";
             int sent = 0;
-            foreach (var stream in Connected())
+            foreach (var token in Connected())
             {
-                if (Send(stream, message)) sent++;
+                if (Send(token, message)) sent++;
             }
             Print($"push {method} {argument.Trim()} to {sent} station(s)");
             return sent;
@@ -170,35 +172,56 @@ namespace CloudStation.Portal
             while (true)
             {
                 Thread.Sleep(5000);
-                foreach (var stream in Connected())
+                foreach (var token in Connected())
                 {
-                    Send(stream, "{}");
+                    Send(token, "{}");
                 }
             }
         }
 
-        private static List<Stream> Connected()
+        private static List<string> Connected()
         {
-            lock (stations) return stations.ToList();
+            lock (stations) return stations.Keys.ToList();
         }
 
-        // Writes one server-sent event; a stream that fails is dropped
-        private static bool Send(Stream stream, string data)
+        // Writes one server-sent event; a stream that fails is closed
+        private static bool Send(string token, string data)
         {
+            HttpListenerResponse? response;
+            lock (stations) stations.TryGetValue(token, out response);
             try
             {
-                lock (stream)
+                lock (response!)
                 {
                     byte[] bytes = Encoding.UTF8.GetBytes($"data: {data}\n\n");
-                    stream.Write(bytes, 0, bytes.Length);
-                    stream.Flush();
+                    response.OutputStream.Write(bytes, 0, bytes.Length);
+                    response.OutputStream.Flush();
                 }
                 return true;
             }
             catch (Exception)
             {
-                lock (stations) stations.Remove(stream);
+                Close(token);
                 return false;
+            }
+        }
+
+        // Ends a station's event stream, as a station's abort asks
+        private static void Close(string token)
+        {
+            HttpListenerResponse? response;
+            lock (stations)
+            {
+                if (!stations.TryGetValue(token, out response)) return;
+                stations.Remove(token);
+            }
+            try
+            {
+                response.Close();
+            }
+            catch (Exception)
+            {
+                // Already gone
             }
         }
 
