@@ -117,6 +117,14 @@ namespace CloudStation.Tests
 
         private static bool Shows(params string[] texts) => Ui.WaitFor(() => Overlay != null && Overlay.Visible && texts.Contains(TimerText));
 
+        // A session push, handled once the kiosk has told the portal that the session started
+        private void StartFromPortal(string method, string json)
+        {
+            int started = Portal.Count("NotifySessionStarted(");
+            Portal.Push(method, json);
+            Assert.True(Portal.WaitFor("NotifySessionStarted(", started + 1));
+        }
+
         private bool Locked() => Ui.WaitFor(() => Kiosk.Visible && !Overlay.Visible && Ui.Field<bool>(Kiosk, "isLocked"));
 
         [Fact]
@@ -134,25 +142,23 @@ namespace CloudStation.Tests
         [Fact]
         public void Prepaid_and_postpaid_sessions_from_the_portal_count_on_the_overlay_and_are_reported()
         {
-            Portal.Push("remoteStartSession", "{\"UserId\":\"7\",\"AccountId\":\"42\",\"Username\":\"alice\",\"SessionId\":\"s-1\",\"TimeLeft\":3600,\"DailyTimeLeft\":1500,\"EnableDailyTime\":true}");
+            StartFromPortal("remoteStartSession", "{\"UserId\":\"7\",\"AccountId\":\"42\",\"Username\":\"alice\",\"SessionId\":\"s-1\",\"TimeLeft\":3600,\"DailyTimeLeft\":1500,\"EnableDailyTime\":true}");
             Assert.True(Shows("25:00", "24:59"));
             Assert.True(Portal.WaitFor($"NotifySessionStarted({fixture.Config.StationId}, s-1, alice)"));
             Assert.Equal("42", Form1.SessionAccountId);
 
-            int started = Portal.Count("NotifySessionStarted(");
-            Portal.Push("remoteStartPostpaidSession", "{\"Minutes\":10,\"Cost\":2.5,\"TimeLimitSeconds\":0}");
+            StartFromPortal("remoteStartPostpaidSession", "{\"Minutes\":10,\"Cost\":2.5,\"TimeLimitSeconds\":0}");
             Assert.True(Shows("10:00", "10:01"));
-            Assert.True(Portal.WaitFor("NotifySessionStarted(", started + 1));
         }
 
         [Fact]
         public void Session_limits_follow_the_daily_unlimited_and_postpaid_rules()
         {
-            Portal.Push("remoteStartSession", "{\"Username\":\"bob\",\"TimeLeft\":3600,\"DailyTimeLeft\":1500,\"EnableDailyTime\":false}");
+            StartFromPortal("remoteStartSession", "{\"Username\":\"bob\",\"TimeLeft\":3600,\"DailyTimeLeft\":1500,\"EnableDailyTime\":false}");
             Assert.True(Shows("60:00", "59:59"));
-            Portal.Push("remoteStartSession", "{\"Username\":\"bob\",\"TimeLeft\":3600,\"UnlimitedTime\":true}");
+            StartFromPortal("remoteStartSession", "{\"Username\":\"bob\",\"TimeLeft\":3600,\"UnlimitedTime\":true}");
             Assert.True(Shows("0:00", "0:01"));
-            Portal.Push("remoteStartPostpaidSession", "{\"Minutes\":10,\"TimeLimitSeconds\":1200}");
+            StartFromPortal("remoteStartPostpaidSession", "{\"Minutes\":10,\"TimeLimitSeconds\":1200}");
             Assert.True(Shows("10:00", "9:59"));
         }
 
@@ -162,14 +168,14 @@ namespace CloudStation.Tests
             foreach (var command in new[] { "remoteStopSession", "remoteLockPC" })
             {
                 int stopped = Portal.Count("NotifySessionStopped(");
-                Portal.Push("remoteStartSession", "{\"Username\":\"carol\",\"SessionId\":\"s-3\",\"TimeLeft\":3600}");
+                StartFromPortal("remoteStartSession", "{\"Username\":\"carol\",\"SessionId\":\"s-3\",\"TimeLeft\":3600}");
                 Assert.True(Shows("60:00", "59:59"));
                 Portal.Push(command);
                 Assert.True(Locked());
                 Assert.True(Portal.WaitFor("NotifySessionStopped(", stopped + 1));
             }
 
-            Portal.Push("remoteStartSession", "{\"Username\":\"carol\",\"TimeLeft\":3600}");
+            StartFromPortal("remoteStartSession", "{\"Username\":\"carol\",\"TimeLeft\":3600}");
             Assert.True(Shows("60:00", "59:59"));
             Portal.Push("remotePauseSession", "{\"timeUsedSeconds\":120}");
             Assert.True(Ui.WaitFor(() => Kiosk.Visible && !Overlay.Visible && !Ui.Field<System.Windows.Forms.Timer>(Kiosk, "sessionTimer").Enabled));
@@ -194,13 +200,13 @@ namespace CloudStation.Tests
         [Fact]
         public void Add_time_is_granted_to_a_user_and_refused_without_one()
         {
-            Portal.Push("remoteStartSession", "{\"Username\":\"dave\",\"AccountId\":\"9\",\"TimeLeft\":600}");
+            StartFromPortal("remoteStartSession", "{\"Username\":\"dave\",\"AccountId\":\"9\",\"TimeLeft\":600}");
             Assert.True(Shows("10:00", "9:59"));
             Ui.Run(() => { Overlay.SetFormInfoMode(2); Ui.Click(Overlay, "btnAddTime"); });
             Assert.True(Shows("40:00", "39:59", "39:58"));
             Assert.True(Portal.WaitFor("extension granted: username 'dave'"));
 
-            Portal.Push("remoteStartPostpaidSession", "{\"Minutes\":10,\"TimeLimitSeconds\":1200}");
+            StartFromPortal("remoteStartPostpaidSession", "{\"Minutes\":10,\"TimeLimitSeconds\":1200}");
             Assert.True(Shows("10:00", "9:59"));
             Ui.Run(() => { Overlay.SetFormInfoMode(2); Ui.Click(Overlay, "btnAddTime"); });
             Assert.True(Portal.WaitFor("extension refused: username ''"));
@@ -210,7 +216,7 @@ namespace CloudStation.Tests
         [Fact]
         public void Logout_shows_the_kiosk_and_tells_the_portal_the_seconds_used()
         {
-            Portal.Push("remoteStartPostpaidSession", "{\"Minutes\":2}");
+            StartFromPortal("remoteStartPostpaidSession", "{\"Minutes\":2}");
             Assert.True(Shows("2:00", "2:01"));
             Ui.Run(() => Ui.Click(Overlay, "btnLogout"));
             Assert.True(Locked());
