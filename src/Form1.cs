@@ -82,6 +82,7 @@ namespace CloudStation
             ShowInTaskbar = false;
             KeyPreview = true;
             sessionTimer.Tick += (s, e) => UpdateSessionTime();
+            Disposed += (s, e) => sessionTimer.Dispose();
             Application.ApplicationExit += (s, e) => signalR?.Disconnect();
         }
 

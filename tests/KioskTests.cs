@@ -15,6 +15,8 @@ namespace CloudStation.Tests
         // The program's start: the config, the kiosk window and the setup form on the same config
         internal static (AppConfig config, Form1 kiosk, SetupForm setup) Start()
         {
+            // One kiosk at a time, as in the program: a hidden one is not among the open forms
+            Form1.Instance?.Dispose();
             foreach (var form in Application.OpenForms.Cast<Form>().Where(f => !(f is FormInfo)).ToList())
             {
                 form.Dispose();
