@@ -158,7 +158,7 @@ namespace CloudStation
             Process.Start("shutdown.exe", arguments);
         }
 
-        internal int SecondsUsed => sessionUsedBefore + (sessionActive && !sessionPaused ? (int)(DateTime.Now - sessionStart).TotalSeconds : 0);
+        private int SecondsUsed => sessionUsedBefore + (sessionActive && !sessionPaused ? (int)(DateTime.Now - sessionStart).TotalSeconds : 0);
 
         // Starts a session on the overlay; limitSeconds caps the seconds used, null counts up without a limit
         public void StartSession(string username, string userId, string accountId, DateTime startTime, int secondsUsedBefore, int? limitSeconds)
@@ -209,7 +209,7 @@ namespace CloudStation
             }
         }
 
-        internal static string FormatTime(int seconds) => $"{seconds / 60}:{seconds % 60:00}";
+        private static string FormatTime(int seconds) => $"{seconds / 60}:{seconds % 60:00}";
 
         public void AddSessionTime(int minutes)
         {
