@@ -95,10 +95,11 @@ namespace CloudStation
 
         private async Task ConnectToPortalAsync()
         {
-            bool loaded = await Config.LoadRemoteConfigAsync($"{PortalUrl}/cloudstationconfig?stationId={Config.StationId}");
+            string portalUrl = PortalUrl;
+            bool loaded = await Config.LoadRemoteConfigAsync($"{portalUrl}/cloudstationconfig?stationId={Config.StationId}");
             Log(loaded ? "Remote config loaded" : "Remote config could not be loaded");
 
-            signalR = new CloudStationSignalRManager(PortalUrl, Config.StationId, Config.StationMAC);
+            signalR = new CloudStationSignalRManager(portalUrl, Config.StationId, Config.StationMAC);
             signalR.RemoteSessionStartRequested += (s, e) => OnUiThread(() =>
             {
                 sessionId = e.SessionId;

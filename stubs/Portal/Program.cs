@@ -22,8 +22,8 @@ namespace CloudStation.Portal
     internal static class Program
     {
         private const string Hub = "CloudStationHub";
-        // The open serverSentEvents streams, by connection token
-        private static readonly Dictionary<string, HttpListenerResponse> stations = new Dictionary<string, HttpListenerResponse>();
+        // The open serverSentEvents streams, with their connection tokens
+        private static readonly Dictionary<HttpListenerResponse, string> stations = new Dictionary<HttpListenerResponse, string>();
         private static readonly HashSet<string> registered = new HashSet<string>();
         private static string? configJson;
         private static int messageId;
@@ -85,7 +85,10 @@ namespace CloudStation.Portal
                             Answer(context, 200, HubCall(body));
                             return;
                         case "abort":
-                            Close(request.QueryString["connectionToken"] ?? "");
+                            string token = request.QueryString["connectionToken"] ?? "";
+                            List<HttpListenerResponse> aborted;
+                            lock (stations) aborted = stations.Where(s => s.Value == token).Select(s => s.Key).ToList();
+                            aborted.ForEach(Close);
                             Answer(context, 200, "");
                             return;
                     }
@@ -149,19 +152,18 @@ namespace CloudStation.Portal
             var response = context.Response;
             response.ContentType = "text/event-stream";
             response.SendChunked = true;
-            string token = context.Request.QueryString["connectionToken"] ?? "";
-            lock (stations) stations[token] = response;
-            Send(token, "initialized");
-            Send(token, $"{{\"C\":\"d-{Interlocked.Increment(ref messageId)}\",\"S\":1,\"M\":[]}}");
+            lock (stations) stations[response] = context.Request.QueryString["connectionToken"] ?? "";
+            Send(response, "initialized");
+            Send(response, $"{{\"C\":\"d-{Interlocked.Increment(ref messageId)}\",\"S\":1,\"M\":[]}}");
         }
 
         private static int Push(string method, string argument)
         {
             string message = $"{{\"C\":\"d-{Interlocked.Increment(ref messageId)}\",\"M\":[{{\"H\":\"{Hub}\",\"M\":{JsonSerializer.Serialize(method)},\"A\":[{argument.Trim()}]}}]}}";
             int sent = 0;
-            foreach (var token in Connected())
+            foreach (var stream in Connected())
             {
-                if (Send(token, message)) sent++;
+                if (Send(stream, message)) sent++;
             }
             Print($"push {method} {argument.Trim()} to {sent} station(s)");
             return sent;
@@ -172,26 +174,24 @@ namespace CloudStation.Portal
             while (true)
             {
                 Thread.Sleep(5000);
-                foreach (var token in Connected())
+                foreach (var stream in Connected())
                 {
-                    Send(token, "{}");
+                    Send(stream, "{}");
                 }
             }
         }
 
-        private static List<string> Connected()
+        private static List<HttpListenerResponse> Connected()
         {
             lock (stations) return stations.Keys.ToList();
         }
 
         // Writes one server-sent event; a stream that fails is closed
-        private static bool Send(string token, string data)
+        private static bool Send(HttpListenerResponse response, string data)
         {
-            HttpListenerResponse? response;
-            lock (stations) stations.TryGetValue(token, out response);
             try
             {
-                lock (response!)
+                lock (response)
                 {
                     byte[] bytes = Encoding.UTF8.GetBytes($"data: {data}\n\n");
                     response.OutputStream.Write(bytes, 0, bytes.Length);
@@ -201,20 +201,15 @@ namespace CloudStation.Portal
             }
             catch (Exception)
             {
-                Close(token);
+                Close(response);
                 return false;
             }
         }
 
-        // Ends a station's event stream, as a station's abort asks
-        private static void Close(string token)
+        // Ends an event stream, as a station's abort asks
+        private static void Close(HttpListenerResponse response)
         {
-            HttpListenerResponse? response;
-            lock (stations)
-            {
-                if (!stations.TryGetValue(token, out response)) return;
-                stations.Remove(token);
-            }
+            lock (stations) stations.Remove(response);
             try
             {
                 response.Close();
