@@ -1,4 +1,6 @@
 using System;
+using System.Security.Cryptography;
+using System.Text;
 using Microsoft.Win32;
 
 namespace CloudStation
@@ -18,9 +20,9 @@ namespace CloudStation
                 {
                     if (key != null)
                     {
-                        // Lưu password một cách đơn giản (không encode)
+                        // Password được mã hoá bằng DPAPI, chỉ user hiện tại giải mã được
                         key.SetValue(UsernameKey, username);
-                        key.SetValue(PasswordKey, password);
+                        key.SetValue(PasswordKey, ProtectedData.Protect(Encoding.UTF8.GetBytes(password), null, DataProtectionScope.CurrentUser));
                         return true;
                     }
                 }
@@ -42,7 +44,9 @@ namespace CloudStation
                     if (key != null)
                     {
                         string username = key.GetValue(UsernameKey) as string ?? string.Empty;
-                        string password = key.GetValue(PasswordKey) as string ?? string.Empty;
+                        // Password cũ lưu dạng text vẫn đọc được
+                        object? stored = key.GetValue(PasswordKey);
+                        string password = stored is byte[] data ? Encoding.UTF8.GetString(ProtectedData.Unprotect(data, null, DataProtectionScope.CurrentUser)) : stored as string ?? string.Empty;
                         return (username, password);
                     }
                 }

@@ -84,6 +84,7 @@ namespace CloudStation.Tests
         {
             var (_, kiosk, setup) = Start();
             CredentialManager.SaveCredentials("admin", "pw");
+            Assert.IsType<byte[]>(Registry.CurrentUser.OpenSubKey(@"Software\Welnozo\CloudStation")!.GetValue("AdminPassword"));
             Ui.Click(setup, "btnProtect");
 
             Assert.False(kiosk.ReturnToSetup("admin", "wrong"));
