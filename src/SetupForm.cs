@@ -102,10 +102,10 @@ namespace CloudStation
                 // This parses as plain decimal, so the input has to be the decimal form produced
                 // by ConvertMacToInteger. A hex digit or letter makes Parse throw.
                 System.Numerics.BigInteger macInt = System.Numerics.BigInteger.Parse(integerValue);
-                // PadLeft only adds zeros up to 12 digits and never trims. A leading zero byte
-                // gives fewer digits and gets padded back, while a value above 48 bits keeps its
-                // extra digits and fails the length check below.
-                string hex = macInt.ToString("X").PadLeft(12, '0');
+                // "X" puts a sign zero before a first digit of 8 or more, so leading zeros are
+                // trimmed before PadLeft adds them back up to 12 digits. A value above 48 bits
+                // keeps its extra digits and fails the length check below.
+                string hex = macInt.ToString("X").TrimStart('0').PadLeft(12, '0');
                 Log($"Hex string: {hex}");
 
                 // With a leading zero byte the hex is shorter than 12 digits and gets padded back,

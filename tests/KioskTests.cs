@@ -103,6 +103,7 @@ namespace CloudStation.Tests
             Assert.True(CredentialManager.ValidateCredentials("anyone", "anything"));
 
             CredentialManager.SaveCredentials("admin", "pw");
+            Assert.IsType<byte[]>(Registry.CurrentUser.OpenSubKey(@"Software\Welnozo\CloudStation")!.GetValue("AdminPassword"));
             Assert.True(CredentialManager.ValidateCredentials("admin", "pw"));
             Assert.False(CredentialManager.ValidateCredentials("admin", "PW"));
         }
@@ -229,6 +230,7 @@ namespace CloudStation.Tests
             var (_, _, setup) = Start();
             Assert.Equal("112394521950", setup.ConvertMacToInteger("00-1A-2B-3C-4D-5E"));
             Assert.Equal("00:1A:2B:3C:4D:5E", setup.ConvertIntegerToMac("112394521950"));
+            Assert.Equal("AA:BB:CC:DD:EE:FF", setup.ConvertIntegerToMac(setup.ConvertMacToInteger("AA-BB-CC-DD-EE-FF")));
             Assert.Throws<FormatException>(() => setup.ConvertMacToInteger("00-1G-2B-3C-4D-5E"));
         });
     }
