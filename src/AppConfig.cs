@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -11,6 +12,7 @@ namespace CloudStation
     {
         public string PortalUrl { get; set; } = "https://app.portal.example";
         internal string AdminUsername { get; set; } = "";
+        [JsonInclude]
         internal string AdminPassword { get; set; } = "";
         public string LocalUrl { get; set; } = "https://login.hotspot.example";
         public int LocalPort { get; set; } = 50050;

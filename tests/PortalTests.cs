@@ -228,7 +228,7 @@ namespace CloudStation.Tests
         {
             var config = new AppConfig { PortalUrl = "http://127.0.0.1:9", StationId = "S-1", StationMAC = "AA-BB" };
             Assert.True(await config.LoadRemoteConfigAsync($"{Portal.Url}/cloudstationconfig?stationId=S-1"));
-            Assert.Equal((3, "Example room"), (config.RefillPlanId!.Value, config.ConfigName));
+            Assert.Equal((3, "Example room", "portal-pw"), (config.RefillPlanId!.Value, config.ConfigName, config.AdminPassword));
             Assert.Equal(("http://127.0.0.1:9", "S-1", "AA-BB"), (config.PortalUrl, config.StationId, config.StationMAC));
 
             Assert.False(await config.LoadRemoteConfigAsync($"{Portal.Url}/no-such-config"));
