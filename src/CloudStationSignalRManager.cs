@@ -259,6 +259,8 @@ namespace CloudStation
             {
                 if (connection != null)
                 {
+                    // No reconnect after an explicit disconnect
+                    connection.Closed -= Connection_Closed;
                     connection.Stop();
                     connection.Dispose();
                     connection = null;

@@ -137,6 +137,13 @@ namespace CloudStation.Tests
             Portal.Stop();
             Portal.Start();
             Assert.True(Portal.WaitFor($"RegisterStation({fixture.Config.StationId}", registered + 1));
+
+            // As at program exit: after Disconnect the station stays away
+            var manager = new CloudStationSignalRManager(Portal.Url, "S-2", "");
+            Assert.True(manager.ConnectAsync().Result);
+            manager.Disconnect();
+            Thread.Sleep(6000);
+            Assert.Equal(1, Portal.Count("RegisterStation(S-2"));
         }
 
         [Fact]
