@@ -42,6 +42,7 @@ namespace CloudStation
                 
                 Log($"Connecting to SignalR hub at {portalUrl}/signalr");
                 
+                connection?.Dispose();
                 connection = new HubConnection($"{portalUrl}/signalr");
                 hubProxy = connection.CreateHubProxy("CloudStationHub");
                 
