@@ -537,9 +537,8 @@ namespace CloudStation
                 // Simple immediate click response - no verification needed
                 // Just restore to mode 1 directly
                 SetFormInfoMode(1);
-                // Runs after the mode change, so the refill button is shown even when mode 1 hid
-                // it because RefillPlanId has no value.
-                btnRefillOffer.Show();
+                // Shown again only when mode 1 shows it, that is when RefillPlanId has a value.
+                btnRefillOffer.Visible = Form1.Instance?.Config?.RefillPlanId.HasValue == true;
             }
             catch (Exception)
             {
