@@ -248,7 +248,7 @@ namespace CloudStation
             btnRefillOffer.Text = "ADD TIME";
             btnRefillOffer.TextAlign = ContentAlignment.MiddleCenter;
             btnRefillOffer.UseVisualStyleBackColor = false;
-            btnRefillOffer.Click += btnRefillOffier_Click;
+            btnRefillOffer.Click += btnRefillOffer_Click;
             // 
             // FormInfo
             // 
@@ -549,7 +549,7 @@ namespace CloudStation
         /// <summary>
         /// Swaps the refill button for the offer label with its ADD TIME and NO buttons.
         /// </summary>
-        private void btnRefillOffier_Click(object sender, EventArgs e)
+        private void btnRefillOffer_Click(object sender, EventArgs e)
         {
             try
             {
