@@ -108,10 +108,10 @@ namespace CloudStation
             if (currentDpiScale > 1.0f)
             {
                 // Scale up control sizes for better visibility on high DPI
-                int additionalHeight = (int)(this.Height * (1 + (currentDpiScale - 1) * 0.5f));
+                int scaledHeight = (int)(this.Height * (1 + (currentDpiScale - 1) * 0.5f));
                 // Grows the height by half the extra scale, e.g. 40 px at scale 1.5 becomes 40 ×
                 // 1.25 = 50. Setting Size raises Resize, which rebuilds the rounded region.
-                this.Size = new Size(this.Width, additionalHeight);
+                this.Size = new Size(this.Width, scaledHeight);
 
                 // Adjust fonts and control sizes after initialization
                 AdjustControlsForHighDpi();
