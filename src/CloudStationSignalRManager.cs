@@ -150,7 +150,7 @@ namespace CloudStation
             // Server can call this method to pause the current session
             hubProxy.On<dynamic>("remotePauseSession", (data) =>
             {
-                Log($"Received remote PAUSE SESSION command");
+                Log("Received remote PAUSE SESSION command");
 
                 RemotePauseSessionRequested?.Invoke(this, new RemotePauseSessionEventArgs
                 {
@@ -161,7 +161,7 @@ namespace CloudStation
             // Server can call this method to unpause the current session
             hubProxy.On<dynamic>("remoteUnpauseSession", (data) =>
             {
-                Log($"Received remote UNPAUSE SESSION command");
+                Log("Received remote UNPAUSE SESSION command");
 
                 RemoteUnpauseSessionRequested?.Invoke(this, new RemoteUnpauseSessionEventArgs
                 {
@@ -194,9 +194,9 @@ namespace CloudStation
                     RemoteIoTPowerRequested?.Invoke(this, new RemoteIoTPowerEventArgs
                     {
                         On = on,
-                        Host = host ?? "",
-                        DeviceId = deviceId ?? "",
-                        DeviceKey = deviceKey ?? ""
+                        Host = host,
+                        DeviceId = deviceId,
+                        DeviceKey = deviceKey
                     });
                 }
                 catch (Exception ex)
