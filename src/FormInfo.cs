@@ -485,7 +485,7 @@ namespace CloudStation
                         string stationId = Form1.HomeUrl?.Split('/')?.LastOrDefault() ?? string.Empty;
 
                         // Prepare the API endpoint with parameters
-                        var endpoint = $"{immediatePlansUrl}?username={Uri.EscapeDataString(Form1.SessionUsername ?? string.Empty)}&accountId={Uri.EscapeDataString(Form1.SessionAccountId.ToString() ?? string.Empty)}&stationId={Uri.EscapeDataString(stationId)}";
+                        var endpoint = $"{immediatePlansUrl}?username={Uri.EscapeDataString(Form1.SessionUsername ?? string.Empty)}&accountId={Uri.EscapeDataString(Form1.SessionAccountId ?? string.Empty)}&stationId={Uri.EscapeDataString(stationId)}";
                         Form1.Instance.Log($"Full request URL: {endpoint}");
 
                         // Request the session extension
