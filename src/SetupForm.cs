@@ -31,7 +31,7 @@ namespace CloudStation
             this.config = config;
             // LoadConfig has to run after InitializeComponent, because it writes into the text
             // boxes and calls Log, which uses txtLog.
-            LoadConfig(); // <-- This is what ensures fields get updated
+            LoadConfig();
             Log("Setup form initialized");
         }
 
